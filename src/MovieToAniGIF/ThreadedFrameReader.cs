@@ -11,6 +11,7 @@ using System;
 using System.Collections.Generic;
 using TELSABEX;
 using TELSABEX.Multimedia;
+using Delegates = TELSABEX.Delegates;
 using System.Threading;
 using System.Drawing;
 using System.Drawing.Imaging;

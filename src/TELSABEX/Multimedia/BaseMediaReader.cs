@@ -84,10 +84,9 @@ namespace TELSABEX.Multimedia
 
             fixed (uint* pDummyIndexed = dummyArray)
             {
-                // The scratch buffer is passed twice, as the reader's frame buffer and as the
-                // callback's userData. The callback therefore copies each frame onto the buffer it
-                // came from.
-                this.ReadFramesSequential(timeMS, pDummyIndexed, this.GetFrameCallback, new IntPtr((void*)pDummyIndexed));
+                // The reader writes each frame into output, and the callback copies the closest one
+                // so far into the scratch buffer passed as userData.
+                this.ReadFramesSequential(timeMS, output, this.GetFrameCallback, new IntPtr((void*)pDummyIndexed));
                 // Copies whatever the scratch buffer holds into output and then returns true, even
                 // when no frame was read.
                 uint* indexed = pDummyIndexed;

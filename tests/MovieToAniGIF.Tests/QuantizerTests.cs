@@ -1,0 +1,72 @@
+using System;
+using System.Linq;
+using Xunit;
+
+namespace MovieToAniGIF.Tests
+{
+    public class QuantizerTests
+    {
+        private static unsafe uint[] Palette(WelroVia quant, uint[] pixels)
+        {
+            fixed (uint* p = pixels)
+            {
+                return quant.GeneratePalette(p, pixels.Length);
+            }
+        }
+
+        [Fact]
+        public void FewColoursComeBackExactly()
+        {
+            uint[] colours = { 0xFF112233, 0xFFC0FFEE, 0xFF000000 };
+            uint[] palette = Palette(new WelroVia(256), new uint[] { colours[0], colours[1], colours[2], colours[0] });
+            Assert.Equal(colours.OrderBy(c => c), palette.OrderBy(c => c));
+        }
+
+        [Fact]
+        public void MoreColoursThanTheLimitGiveAtMostTheLimit()
+        {
+            uint[] pixels = Enumerable.Range(0, 1000).Select(i => 0xFF000000 | (uint)(i * 16777)).ToArray();
+            Assert.InRange(Palette(new WelroVia(16), pixels).Length, 2, 16);
+        }
+
+        [Fact]
+        public void FewerThanTwoColoursAreRefused()
+        {
+            Assert.Throws<ArgumentException>(() => new WelroVia(1));
+        }
+
+        [Fact]
+        public void ClosestPaletteMatchGivesTheIndexAndThePaletteMinusPixelErrors()
+        {
+            // 0x000000 and 0x010101 share a level-7 node, which is merged under a limit of two.
+            WelroVia quant = new WelroVia(2);
+            uint[] palette = Palette(quant, new uint[] { 0xFF000000, 0xFF010101, 0xFFFFFFFF });
+            int black = Array.IndexOf(palette, 0xFF000000u);
+            int white = Array.IndexOf(palette, 0xFFFFFFFFu);
+            short[] errors = new short[4];
+
+            // Through the tree, to the merged node.
+            Assert.Equal(black, quant.ClosestPaletteMatch(0xFF010101, palette, 2, errors));
+            Assert.Equal(new short[] { -1, -1, -1, 0 }, errors);
+
+            // A colour the tree never saw falls back to the brute-force search.
+            Assert.Equal(white, quant.ClosestPaletteMatch(0xFFF0E0D0, palette, 2, errors));
+            Assert.Equal(new short[] { 0x2F, 0x1F, 0x0F, 0 }, errors);
+        }
+
+        [Fact]
+        public void DitherGivesPaletteIndicesAndSpreadsTheError()
+        {
+            WelroVia quant = new WelroVia(256);
+            uint[] palette = Palette(quant, new uint[] { 0xFF000000, 0xFFFFFFFF });
+            uint[] grey = Enumerable.Repeat(0xFF808080u, 64).ToArray();
+            byte[] output = new byte[64];
+
+            CalroTro.DoDither32(grey, 8, 8, palette, output, quant);
+
+            Assert.All(output, index => Assert.InRange(index, 0, palette.Length - 1));
+            Assert.Contains((byte)0, output);
+            Assert.Contains((byte)1, output);
+        }
+    }
+}
