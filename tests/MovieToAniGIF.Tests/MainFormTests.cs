@@ -1,4 +1,10 @@
+using System;
+using System.Diagnostics;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -13,6 +19,39 @@ namespace MovieToAniGIF.Tests
             return (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
         }
 
+        private static void PumpUntil(Func<bool> condition)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (!condition() && watch.Elapsed.TotalSeconds < 20)
+            {
+                Application.DoEvents();
+                Thread.Sleep(10);
+            }
+            Assert.True(condition());
+        }
+
+        /// <summary>
+        /// Opens the test movie in the form as tsbOpen_Click does after its file dialog, and waits
+        /// for the first frame.
+        /// </summary>
+        private static ThreadedFrameReader OpenMovie(MainForm form)
+        {
+            ThreadedFrameReader rdr = new ThreadedFrameReader(
+                ThreadedFrameReaderTests.Movie,
+                (ThreadedFrameReader.MediaOpenSuccess)Delegate.CreateDelegate(typeof(ThreadedFrameReader.MediaOpenSuccess), form, "NewMediaOpenedCrossThread"),
+                (TELSABEX.Delegates.Notify)Delegate.CreateDelegate(typeof(TELSABEX.Delegates.Notify), form, "MovieOpenReadFailureCrossThread"));
+            form.GetType().GetField("m_rdr", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, rdr);
+            PictureBox picture = Field<PictureBox>(form, "pictureBox1");
+            PumpUntil(() => null != picture.Image && rdr.Ready);
+            return rdr;
+        }
+
+        private static void Scroll(MainForm form, string trackBar, int value)
+        {
+            Field<TrackBar>(form, trackBar).Value = value;
+            form.GetType().GetMethod(trackBar + "_Scroll", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { null, EventArgs.Empty });
+        }
+
         [Fact]
         public void StartShowsTheMainWindowWithItsResources()
         {
@@ -24,6 +63,78 @@ namespace MovieToAniGIF.Tests
                 Assert.NotNull(Field<ToolStripButton>(form, "tsbOpen").Image);
                 Assert.NotNull(Field<ToolStripButton>(form, "tsbAbout").Image);
                 Assert.False(Field<ToolStripSplitButton>(form, "tssbSave").Enabled);
+            }
+        }
+
+        [Fact]
+        public void OpenedMovieShowsItsFirstFrameAndTheBarsScrubIt()
+        {
+            using (MainForm form = new MainForm())
+            {
+                form.Show();
+                OpenMovie(form);
+                PictureBox picture = Field<PictureBox>(form, "pictureBox1");
+                ToolStripTextBox position = Field<ToolStripTextBox>(form, "tstbPositionDuration");
+                Assert.Equal("00:00:00 of 00:00:05", position.Text);
+                Assert.True(Field<ToolStripSplitButton>(form, "tssbSave").Enabled);
+                Assert.True(ThreadedFrameReaderTests.IsColour(((Bitmap)picture.Image).GetPixel(5, 5), 255, 0, 0));
+
+                // The full bar loads the first frame after seeking to the keyframe at 2 s.
+                Scroll(form, "trackBar1", 37);
+                PumpUntil(() => "00:00:02 of 00:00:05" == position.Text);
+                Assert.True(ThreadedFrameReaderTests.IsColour(((Bitmap)picture.Image).GetPixel(5, 5), 0, 0, 255));
+
+                // The partial bar loads the exact frame.
+                Scroll(form, "trackBar2", 37);
+                PumpUntil(() => "00:00:03 of 00:00:05" == position.Text);
+                Assert.True(ThreadedFrameReaderTests.IsColour(((Bitmap)picture.Image).GetPixel(5, 5), 255, 255, 255));
+
+                // Save current frame as PNG and as JPEG write what the picture box shows.
+                foreach (ImageFormat format in new[] { ImageFormat.Png, ImageFormat.Jpeg })
+                {
+                    string file = Path.GetTempFileName();
+                    picture.Image.Save(file, format);
+                    using (Bitmap saved = new Bitmap(file))
+                    {
+                        Assert.Equal(format.Guid, saved.RawFormat.Guid);
+                        Assert.True(ThreadedFrameReaderTests.IsColour(saved.GetPixel(5, 5), 255, 255, 255));
+                    }
+                    File.Delete(file);
+                }
+                form.Close();
+            }
+        }
+
+        [Fact]
+        public void RangeButtonsSetTheExportRangeAndCloseEndsTheReader()
+        {
+            using (MainForm form = new MainForm())
+            {
+                form.Show();
+                ThreadedFrameReader rdr = OpenMovie(form);
+                TrackBar full = Field<TrackBar>(form, "trackBar1");
+                TrackBar partial = Field<TrackBar>(form, "trackBar2");
+                ToolStripMenuItem saveGIF = Field<ToolStripMenuItem>(form, "tsmiSaveAniGIF");
+
+                full.Value = 20;
+                Field<Button>(form, "btnStartPoint").PerformClick();
+                full.Value = 40;
+                Field<Button>(form, "btnEndPoint").PerformClick();
+                Assert.Equal("00:00:02 to 00:00:04", Field<ToolStripTextBox>(form, "tstbExportRange").Text);
+                Assert.Equal(20, partial.Minimum);
+                Assert.Equal(40, partial.Maximum);
+                Assert.True(partial.Enabled);
+                Assert.Null(saveGIF.Image);
+
+                // A start after the end warns and disables the partial bar.
+                full.Value = 45;
+                Field<Button>(form, "btnStartPoint").PerformClick();
+                Assert.Equal("00:00:04 to 00:00:04", Field<ToolStripTextBox>(form, "tstbExportRange").Text);
+                Assert.NotNull(saveGIF.Image);
+                Assert.False(partial.Enabled);
+
+                form.Close();
+                Assert.True(Field<Thread>(rdr, "m_thread").Join(TimeSpan.FromSeconds(20)));
             }
         }
     }
