@@ -31,7 +31,7 @@ namespace MovieToAniGIF.Tests
             // 3x3: the third row and column are dropped, so only the top-left 2x2 block counts.
             uint[] src = {
                 0x0A0A0AFF, 0x0B0B0BFF, 0xFFFFFFFF,
-                0x0C0C0CFF, 0x0D0D0D00, 0xFFFFFFFF,
+                0x0C0C0CFF, 0x0D0D0D01, 0xFFFFFFFF,
                 0xFFFFFFFF, 0xFFFFFFFF, 0xFFFFFFFF };
             int w, h;
             uint[] output;
@@ -41,7 +41,7 @@ namespace MovieToAniGIF.Tests
             }
             Assert.Equal(1, w);
             Assert.Equal(1, h);
-            // 10, 11, 12 and 13 give 11; 255 * 3 + 0 gives 191, with no carry between bytes.
+            // 10, 11, 12 and 13 give 11; 255 * 3 + 1 gives 191, with no carry between bytes.
             Assert.Equal(new uint[] { 0x0B0B0BBF }, output);
         }
 
@@ -64,10 +64,20 @@ namespace MovieToAniGIF.Tests
             Assert.False(ObjectThreadSleep.WakeUp(key));
 
             Thread sleeper = new Thread(() => ObjectThreadSleep.Sleep(key));
+            sleeper.IsBackground = true;
             sleeper.Start();
             SpinWait.SpinUntil(() => ObjectThreadSleep.IsSleeping(key), 5000);
 
-            Assert.Throws<InvalidOperationException>(() => ObjectThreadSleep.Sleep(key));
+            bool refused = false;
+            Thread second = new Thread(() =>
+            {
+                try { ObjectThreadSleep.Sleep(key); }
+                catch (InvalidOperationException) { refused = true; }
+            });
+            second.IsBackground = true;
+            second.Start();
+            Assert.True(second.Join(5000));
+            Assert.True(refused);
             Assert.True(ObjectThreadSleep.WakeUp(key));
             Assert.True(sleeper.Join(5000));
             Assert.False(ObjectThreadSleep.IsSleeping(key));
