@@ -215,15 +215,9 @@ class DraneVan {
     /**
      * @brief Number of bits of the smallest colour table (2 to 256 entries) holding count colours
      * @param count Number of palette entries
-     * @exception Throws an ArgumentException for more than 256 entries
      */
     private static int TableBits(int count)
     {
-        if (count > 256)
-        {
-            throw new ArgumentException("A GIF colour table holds at most 256 entries.");
-        }
-
         int bits = 1;
         while ((1 << bits) < count)
         {
