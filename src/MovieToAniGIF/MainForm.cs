@@ -510,10 +510,10 @@ namespace MovieToAniGIF
             if (null == m_rdr)
                 return;        // Not sure why we would get here with no movie loaded.
 
-            // An inverted range is refused here as well, because ExportRangeChanged only shows a
-            // warning and does not block the menu item.
-            if (m_startTime > m_endTime)
-            {   // The start point was set after the end point.
+            // A range whose start is not before its end is refused here as well, because
+            // ExportRangeChanged only shows a warning and does not block the menu item.
+            if (m_startTime >= m_endTime)
+            {   // The start point was not set before the end point.
                 MessageBox.Show(
                     this,
                     Resources.StartBeforeEndError,

@@ -177,8 +177,8 @@ namespace MovieToAniGIF
             Queue<long> times = new Queue<long>();
 
             // Wanted times run from startTime up to but not including endTime in steps of 100, so
-            // 0 to 250 gives 0, 100 and 200. If endTime is not above startTime the queue is empty,
-            // and Peek below throws InvalidOperationException.
+            // 0 to 250 gives 0, 100 and 200. MainForm only asks for a range whose endTime is above
+            // startTime, so the queue is never empty.
             for (long time = startTime; time < endTime; time += 100)
             {
                 times.Enqueue(time);

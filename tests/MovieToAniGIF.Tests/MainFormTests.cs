@@ -133,6 +133,17 @@ namespace MovieToAniGIF.Tests
                 Assert.NotNull(saveGIF.Image);
                 Assert.False(partial.Enabled);
 
+                // Save animated GIF with the start equal to the end warns instead of showing the options.
+                full.Value = 40;
+                Field<Button>(form, "btnStartPoint").PerformClick();
+                Form shown = null;
+                System.Windows.Forms.Timer closer = new System.Windows.Forms.Timer { Interval = 200 };
+                closer.Tick += (sender, e) => { closer.Stop(); shown = Application.OpenForms[Application.OpenForms.Count - 1]; shown.Close(); };
+                closer.Start();
+                form.GetType().GetMethod("tsmiSaveAniGIF_Click", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { null, EventArgs.Empty });
+                Assert.IsNotType<AniOptForm>(shown);
+                Assert.Equal(form.Text, shown.Text);
+
                 form.Close();
                 Assert.True(Field<Thread>(rdr, "m_thread").Join(TimeSpan.FromSeconds(20)));
             }
