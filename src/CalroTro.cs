@@ -114,9 +114,10 @@ class CalroTro {
 
     public static unsafe void DoDither32(uint* oldbits, int w, int h, uint[] palette, byte[] newbits, WelroVia quant)
     {
-        // Rows are dithered from the last one up to the first, and each call lets the fallback
-        // search cover the whole palette.
-        for (int i = h - 1;i >= 0;i--) {
+        // Rows are dithered from the first one down to the last, so the error each row pushes
+        // down reaches pixels not yet matched, and each call lets the fallback search cover the
+        // whole palette.
+        for (int i = 0;i < h;i++) {
             DitherRow32(oldbits, w, h, i, palette, (uint)palette.Length, newbits, quant);
         }
     }

@@ -139,7 +139,8 @@ class WelroVia {
 
 	~WelroVia()
 	{
-        for (int i = 0; i < m_trimmable.Length; i++)
+        // A constructor that refused its colour count left no stacks to clear.
+        for (int i = 0; null != m_trimmable && i < m_trimmable.Length; i++)
         {
             m_trimmable[i].Clear();
         }
@@ -153,14 +154,14 @@ class WelroVia {
 	{
         // Bits 16-23 are read as red, 8-15 as green and 0-7 as blue, one bit of each from the top
         // down per level. The walk stops early at a node that already holds pixels, either a
-        // level-8 leaf or a trimmed node.
+        // level-8 leaf or a trimmed node, the root included.
         int depth = 0;
         uint w_red = (color & 0xFF0000) >> 16;
         uint w_green = (color & 0xFF00) >> 8;
         uint w_blue = (color & 0xFF);
 		Node n = m_root;
 		
-		while (depth < 8)
+		while (depth < 8 && 0 == n.PixelCount)
 		{
 			// What node does the current pixel fall into, at this depth?
 			uint ipos = ((w_red & 0x80) >> 7);
@@ -361,7 +362,12 @@ class WelroVia {
 
 		int index = 0;
         // Root children are visited in index order, depth first, so palette order follows the
-        // tree's layout.
+        // tree's layout. A root that trimming folded every colour into is the only leaf.
+        if (0 != m_root.PixelCount)
+        {
+            RecurseAdd(m_root, output, ref index);
+        }
+
         foreach (Node w in m_root.nodes)
         {
             RecurseAdd(w, output, ref index);

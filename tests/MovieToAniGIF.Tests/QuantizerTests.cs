@@ -36,6 +36,15 @@ namespace MovieToAniGIF.Tests
         }
 
         [Fact]
+        public void ALimitBelowEightFoldsEveryColourIntoTheRootAndKeepsItThere()
+        {
+            // Black, white and red lie under three root children, so a limit of two folds them
+            // into the root; green and blue then arrive at the root as well.
+            uint[] palette = Palette(new WelroVia(2), new uint[] { 0xFF000000, 0xFFFFFFFF, 0xFFFF0000, 0xFF00FF00, 0xFF0000FF });
+            Assert.Equal(new uint[] { 0xFF666666 }, palette);
+        }
+
+        [Fact]
         public void ClosestPaletteMatchGivesTheIndexAndThePaletteMinusPixelErrors()
         {
             // 0x000000 and 0x010101 share a level-7 node, which is merged under a limit of two.
@@ -67,6 +76,14 @@ namespace MovieToAniGIF.Tests
             Assert.All(output, index => Assert.InRange(index, 0, palette.Length - 1));
             Assert.Contains((byte)0, output);
             Assert.Contains((byte)1, output);
+
+            // 2x2 of grey 100: rows go top down, so the top row's error reaches the bottom row,
+            // which comes out black, black instead of repeating the top row's black, white.
+            uint[] grey100 = Enumerable.Repeat(0xFF646464u, 4).ToArray();
+            output = new byte[4];
+            CalroTro.DoDither32(grey100, 2, 2, palette, output, quant);
+            byte black = (byte)Array.IndexOf(palette, 0xFF000000u), white = (byte)Array.IndexOf(palette, 0xFFFFFFFFu);
+            Assert.Equal(new[] { black, white, black, black }, output);
         }
     }
 }
