@@ -1,7 +1,7 @@
 /*
  * Lets one thread at a time block on a key object until another thread wakes it. Sleep registers
- * an unsignalled ManualResetEvent under the key inside the lock, then waits outside it. WakeUp
- * removes, signals and closes that event, and WakeUpAll signals every sleeper and forgets them
+ * an unsignalled ManualResetEvent under the key inside the lock, then waits outside it and closes
+ * it. WakeUp removes and signals that event, and WakeUpAll signals every sleeper and forgets them
  * all. Keys are compared with the dictionary's default equality.
  */
 using System;
@@ -43,7 +43,9 @@ namespace TELSABEX
                 m_events[eventObject] = r;
             }
 
+            // The sleeper closes the event, because WakeUp may signal it before this wait begins.
             r.WaitOne();
+            r.Close();
         }
 
         public static bool WakeUp(object eventObject)
@@ -72,7 +74,6 @@ namespace TELSABEX
 
                 // Awaken the sleeping object
                 r.Set();
-                r.Close();
             }
             
             return true;

@@ -37,12 +37,16 @@ namespace MovieToAniGIF.Tests
         }
 
         [Fact]
-        public void GetFrameKeepsTheFrameClosestToTheWantedTime()
+        public unsafe void GetFrameKeepsTheFrameClosestToTheWantedTime()
         {
             // 1000 is nearer 1010 than 1040 is, though 1040 is read after it.
             Assert.Equal(1000u, FrameAt(1010));
             // 1040 is nearer 1030 than 1000 is.
             Assert.Equal(1040u, FrameAt(1030));
+
+            // Past the end no frame is read, so there is none to give.
+            uint pixel = 0;
+            Assert.False(new FrameTimeReader().GetFrame(6000, &pixel));
         }
     }
 }

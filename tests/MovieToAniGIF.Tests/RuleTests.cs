@@ -81,6 +81,19 @@ namespace MovieToAniGIF.Tests
             Assert.True(ObjectThreadSleep.WakeUp(key));
             Assert.True(sleeper.Join(5000));
             Assert.False(ObjectThreadSleep.IsSleeping(key));
+
+            // A wake that comes before the sleeper reaches its wait still wakes it, time after time.
+            Exception error = null;
+            Thread repeated = new Thread(() =>
+            {
+                try { for (int i = 0; i < 20000; i++) ObjectThreadSleep.Sleep(key); }
+                catch (Exception e) { error = e; }
+            });
+            repeated.IsBackground = true;
+            repeated.Start();
+            while (repeated.IsAlive)
+                ObjectThreadSleep.WakeUp(key);
+            Assert.Null(error);
         }
     }
 }

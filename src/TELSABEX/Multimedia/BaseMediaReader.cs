@@ -87,8 +87,14 @@ namespace TELSABEX.Multimedia
                 // The reader writes each frame into output, and the callback copies the closest one
                 // so far into the scratch buffer passed as userData.
                 this.ReadFramesSequential(timeMS, output, this.GetFrameCallback, new IntPtr((void*)pDummyIndexed));
-                // Copies whatever the scratch buffer holds into output and then returns true, even
-                // when no frame was read.
+                // No frame reached the callback, past the end of the media for one, so there is
+                // nothing to copy.
+                if (long.MaxValue == m_getFrameLastDif)
+                {
+                    return false;
+                }
+
+                // Copies the closest frame from the scratch buffer into output.
                 uint* indexed = pDummyIndexed;
                 while (count > 0)
                 {

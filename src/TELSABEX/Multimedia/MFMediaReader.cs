@@ -291,8 +291,10 @@ namespace TELSABEX.Multimedia
             // create the source reader for the file
             if (Functions.MFCreateSourceReaderFromURL(fileName, attributes, out m_src) < 0)
             {
+                Marshal.ReleaseComObject(attributes);
                 return false;
             }
+            Marshal.ReleaseComObject(attributes);
 
             // create a destination type
             IMFMediaType listenerType = null;
