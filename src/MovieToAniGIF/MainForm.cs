@@ -96,6 +96,16 @@ namespace MovieToAniGIF
         }
 
         /// <summary>
+        /// Same as ExportCompletion but executes on GUI thread.
+        /// </summary>
+        private void ExportCompletionCrossThread()
+        {
+            // The GUI thread runs it from the progress dialog's message loop, so the result is set
+            // while the dialog is shown, even when the export ends before ShowDialog is called.
+            Invoke(new TELSABEX.Delegates.Notify(ExportCompletion));
+        }
+
+        /// <summary>
         /// Fixes everything to act like it should when export start or end point are changed.
         /// </summary>
         private void ExportRangeChanged()
@@ -159,9 +169,10 @@ namespace MovieToAniGIF
         /// <param name="timeMS">The retrieved time.</param>
         private void FrameDeliveredCrossThread(Bitmap bm, long timeMS)
         {
-            // Invoke runs FrameDelivered on the GUI thread and blocks the reader's thread until it
-            // returns, because controls may only be touched from the thread that created them.
-            Invoke(new ThreadedFrameReader.FrameDeliveredDelegate(FrameDelivered), new object[] { bm, timeMS });
+            // BeginInvoke runs FrameDelivered on the GUI thread, because controls may only be touched
+            // from the thread that created them. The reader's thread does not wait for it, since
+            // the GUI thread may be waiting for that thread to finish.
+            BeginInvoke(new ThreadedFrameReader.FrameDeliveredDelegate(FrameDelivered), new object[] { bm, timeMS });
         }
 
         /// <summary>
@@ -256,7 +267,7 @@ namespace MovieToAniGIF
         /// </summary>
         private void MovieOpenReadFailureCrossThread()
         {
-            Invoke(new TELSABEX.Delegates.Notify(MovieOpenReadFailure));
+            BeginInvoke(new TELSABEX.Delegates.Notify(MovieOpenReadFailure));
         }
 
         /// <summary>
@@ -286,7 +297,7 @@ namespace MovieToAniGIF
         /// <param name="duration">Duration of the movie.</param>
         private void NewMediaOpenedCrossThread(int w, int h, long duration)
         {
-            Invoke(new ThreadedFrameReader.MediaOpenSuccess(NewMediaOpened), new object[] { w, h, duration });
+            BeginInvoke(new ThreadedFrameReader.MediaOpenSuccess(NewMediaOpened), new object[] { w, h, duration });
         }
 
         /// <summary>
@@ -540,7 +551,7 @@ namespace MovieToAniGIF
                 m_endTime,
                 m_optForm.ResizeFactor,
                 new TELSABEX.Delegates.Notify(GIFOpenWriteFailureCrossThread),
-                new TELSABEX.Delegates.Notify(ExportCompletion),
+                new TELSABEX.Delegates.Notify(ExportCompletionCrossThread),
                 new TELSABEX.Delegates.NotifyDouble(m_progForm.SetProgressCrossThread)
             );
 

@@ -25,7 +25,8 @@ namespace MovieToAniGIF
     internal unsafe class ThreadedFrameReader : IDisposable
     {
         /// <summary>
-        /// Both delegates are invoked on the worker thread, not on the owning thread.
+        /// Both delegates are invoked on the worker thread, not on the owning thread. They must not
+        /// wait for the owning thread, which may itself be waiting for the worker.
         /// </summary>
         public delegate void FrameDeliveredDelegate(Bitmap bm, long timeMS);
         public delegate void MediaOpenSuccess(int frameWidth, int frameHeight, long duration);
@@ -124,8 +125,13 @@ namespace MovieToAniGIF
             if (m_disposed)
                 return;
 
-            // Wakes the worker with -1 so its loop returns, then disposes the reader.
-            IssueCommand(-1);
+            // Waits for the worker to open the movie or finish its command. A worker that ended
+            // after an open failure needs no stop; any other is woken with -1 so its loop returns.
+            // The reader is disposed only once the thread is gone.
+            WaitWhileBusy();
+            if (m_thread.IsAlive)
+                IssueCommand(-1);
+            m_thread.Join();
             m_rdr.Dispose();
             m_disposed = true;
         }
@@ -177,8 +183,8 @@ namespace MovieToAniGIF
             Queue<long> times = new Queue<long>();
 
             // Wanted times run from startTime up to but not including endTime in steps of 100, so
-            // 0 to 250 gives 0, 100 and 200. MainForm only asks for a range whose endTime is above
-            // startTime, so the queue is never empty.
+            // 0 to 250 gives 0, 100 and 200. An endTime not above startTime leaves the queue empty,
+            // and then no frames are read.
             for (long time = startTime; time < endTime; time += 100)
             {
                 times.Enqueue(time);
@@ -194,7 +200,8 @@ namespace MovieToAniGIF
             // every frame into it and OnExportFrame reads it. The queue travels as userData.
             fixed (uint* pxls = pixels)
             {
-                m_rdr.ReadFramesSequential(times.Peek(), pxls, new BaseMediaReader.ReadFrameDelegate(this.OnExportFrame), times);
+                if (0 < times.Count)
+                    m_rdr.ReadFramesSequential(times.Peek(), pxls, new BaseMediaReader.ReadFrameDelegate(this.OnExportFrame), times);
             }
 
             // Finalize the GIF file
@@ -217,6 +224,8 @@ namespace MovieToAniGIF
         public void ExportGIFAsync(string fileName, long startTime, long endTime, float resizeFactor,
             Delegates.Notify onOpenFailure, Delegates.Notify onCompletion, Delegates.NotifyDouble onProgress)
         {
+            // A running command still reads the fields set below, so they wait for it to end.
+            WaitWhileBusy();
             m_resize = resizeFactor;
             m_onProgress = onProgress;
             // Packed in the order ThreadFunction unpacks them: file, start, end, failure callback,
@@ -302,6 +311,10 @@ namespace MovieToAniGIF
          */
         private void IssueCommand(int p)
         {
+            // A command issued while the worker opens the movie or runs another waits for it,
+            // because the worker resets m_command when done and only a sleeping worker is woken.
+            WaitWhileBusy();
+
             // Throws once the worker has ended, after an open failure or a stop.
             if (!m_thread.IsAlive)
             {
@@ -311,6 +324,17 @@ namespace MovieToAniGIF
             // The command is stored before waking, so the worker sees it when Sleep returns.
             m_command = p;
             ObjectThreadSleep.WakeUp(m_token);
+        }
+
+        /**
+         * @brief Wait until the worker thread sleeps between commands or has ended
+         */
+        private void WaitWhileBusy()
+        {
+            while (m_thread.IsAlive && !Ready)
+            {
+                Thread.Sleep(1);
+            }
         }
 
         /**

@@ -106,6 +106,53 @@ namespace MovieToAniGIF.Tests
         }
 
         [Fact]
+        public void SaveAnimatedGIFShowsProgressUntilTheExportEnds()
+        {
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".gif");
+            using (MainForm form = new MainForm())
+            {
+                form.Show();
+                OpenMovie(form);
+                Field<TrackBar>(form, "trackBar1").Value = 2;
+                Field<Button>(form, "btnEndPoint").PerformClick();
+
+                // The options are accepted at 25 %; a progress dialog still open after five
+                // seconds is closed by hand and counted as stuck.
+                bool stuck = false;
+                Stopwatch watch = Stopwatch.StartNew();
+                System.Windows.Forms.Timer driver = new System.Windows.Forms.Timer { Interval = 100 };
+                driver.Tick += (sender, e) =>
+                {
+                    Form top = Application.OpenForms[Application.OpenForms.Count - 1];
+                    if (top is AniOptForm && top.Visible)
+                    {
+                        Field<TextBox>(top, "tbOutputFile").Text = file;
+                        Field<RadioButton>(top, "rbResize25").Checked = true;
+                        top.DialogResult = DialogResult.OK;
+                        watch.Restart();
+                    }
+                    else if (top is ProgressForm && watch.Elapsed.TotalSeconds > 5)
+                    {
+                        stuck = true;
+                        top.Close();
+                    }
+                };
+                driver.Start();
+                form.GetType().GetMethod("tsmiSaveAniGIF_Click", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { null, EventArgs.Empty });
+                driver.Stop();
+                Assert.False(stuck);
+                form.Close();
+            }
+
+            using (Bitmap gif = new Bitmap(file))
+            {
+                Assert.Equal(new Size(16, 12), gif.Size);
+                Assert.Equal(2, gif.GetFrameCount(FrameDimension.Time));
+            }
+            File.Delete(file);
+        }
+
+        [Fact]
         public void RangeButtonsSetTheExportRangeAndCloseEndsTheReader()
         {
             using (MainForm form = new MainForm())

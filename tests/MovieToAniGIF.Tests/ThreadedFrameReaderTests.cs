@@ -62,16 +62,15 @@ namespace MovieToAniGIF.Tests
         public void OpenFailureIsReportedForAFileThatIsNotAMovie()
         {
             ManualResetEvent failed = new ManualResetEvent(false);
-            ManualResetEvent disposed = new ManualResetEvent(false);
             bool opened = false;
-            // Like MainForm, the owner disposes the reader while the failure callback waits.
             ThreadedFrameReader rdr = new ThreadedFrameReader(
                 Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TestData", "notamovie.txt"),
                 (w, h, d) => opened = true,
-                () => { failed.Set(); disposed.WaitOne(Wait); });
+                () => failed.Set());
             Assert.True(failed.WaitOne(Wait));
+            // The worker has ended, and the owner disposes the reader after that.
+            Assert.True(MainFormTests.Field<Thread>(rdr, "m_thread").Join(Wait));
             rdr.Dispose();
-            disposed.Set();
             Assert.False(opened);
         }
 
@@ -130,39 +129,62 @@ namespace MovieToAniGIF.Tests
         }
 
         [Fact]
-        public void ExportReportsAnOutputFileThatCannotBeCreated()
+        public void ExportReportsAnOutputFileThatCannotBeCreatedAndCompletesAnEmptyRange()
         {
             ManualResetEvent failed = new ManualResetEvent(false);
-            bool completed = false;
+            ManualResetEvent completed = new ManualResetEvent(false);
+            string empty = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".gif");
             using (ThreadedFrameReader rdr = OpenMovie())
             {
                 string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString(), "x.gif");
-                rdr.ExportGIFAsync(file, 0, 1000, 0.5f, () => failed.Set(), () => completed = true, null);
+                rdr.ExportGIFAsync(file, 0, 1000, 0.5f, () => failed.Set(), () => completed.Set(), null);
                 Assert.True(failed.WaitOne(Wait));
                 Assert.True(SpinWait.SpinUntil(() => rdr.Ready, Wait));
+                Assert.False(completed.WaitOne(0));
+
+                // An end that is not after the start gives a GIF with no frames.
+                rdr.ExportGIFAsync(empty, 1000, 1000, 0.5f, () => failed.Set(), () => completed.Set(), null);
+                Assert.True(completed.WaitOne(Wait));
             }
-            Assert.False(completed);
+            Assert.Equal("GIF89a", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(empty), 0, 6));
+            File.Delete(empty);
         }
 
         [Fact]
-        public void FrameRequestIsRefusedWhileACommandRuns()
+        public void FrameRequestIsRefusedWhileACommandRunsAndExportOrDisposeWaitForIt()
         {
-            using (ThreadedFrameReader rdr = OpenMovie())
-            {
-                ManualResetEvent inCallback = new ManualResetEvent(false);
-                ManualResetEvent release = new ManualResetEvent(false);
-                Assert.True(rdr.GetBitmapFrameAsync((bm, t) => { inCallback.Set(); release.WaitOne(Wait); }, 0, false));
-                Assert.True(inCallback.WaitOne(Wait));
-                Assert.False(rdr.GetBitmapFrameAsync((bm, t) => { }, 0, false));
-                release.Set();
-                Assert.True(SpinWait.SpinUntil(() => rdr.Ready, Wait));
-            }
+            ThreadedFrameReader rdr = OpenMovie();
+            ManualResetEvent inCallback = new ManualResetEvent(false);
+            ManualResetEvent release = new ManualResetEvent(false);
+            ThreadedFrameReader.FrameDeliveredDelegate held = (bm, t) => { inCallback.Set(); release.WaitOne(Wait); };
+            Assert.True(rdr.GetBitmapFrameAsync(held, 0, false));
+            Assert.True(inCallback.WaitOne(Wait));
+            Assert.False(rdr.GetBitmapFrameAsync((bm, t) => { }, 0, false));
+
+            // An export asked for while the frame is delivered runs once it has been.
+            ThreadPool.QueueUserWorkItem(state => { Thread.Sleep(200); release.Set(); });
+            ManualResetEvent exported = new ManualResetEvent(false);
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".gif");
+            rdr.ExportGIFAsync(file, 0, 100, 0.25f, () => { }, () => exported.Set(), null);
+            Assert.True(exported.WaitOne(Wait));
+            File.Delete(file);
+
+            // So does a stop: Dispose ends the worker after the frame.
+            inCallback.Reset();
+            release.Reset();
+            Assert.True(SpinWait.SpinUntil(() => rdr.Ready, Wait));
+            Assert.True(rdr.GetBitmapFrameAsync(held, 0, false));
+            Assert.True(inCallback.WaitOne(Wait));
+            ThreadPool.QueueUserWorkItem(state => { Thread.Sleep(200); release.Set(); });
+            rdr.Dispose();
+            Assert.True(MainFormTests.Field<Thread>(rdr, "m_thread").Join(Wait));
         }
 
         [Fact]
         public void DisposeEndsTheWorkerAndIsRefusedFromAnotherThreadOrTwice()
         {
-            ThreadedFrameReader rdr = OpenMovie();
+            // Disposed at once, while the worker may still be opening the movie.
+            ThreadedFrameReader rdr = new ThreadedFrameReader(Movie, (w, h, d) => { }, () => { });
             Exception fromOtherThread = null;
             Thread other = new Thread(() =>
             {
