@@ -6,7 +6,7 @@ using System;
 
 /// <summary>
 /// Error-diffusion ditherer. Each pixel of a 32-bit buffer becomes a palette index chosen by the
-/// WelroVia quantizer. The byte-wise difference between the chosen entry and the pixel is pushed
+/// OctreeQuantizer. The byte-wise difference between the chosen entry and the pixel is pushed
 /// onto neighbours that are not yet matched, so the source buffer is changed in place.
 /// </summary>
 class CalroTro {
@@ -21,7 +21,7 @@ class CalroTro {
      * @param bits8 Buffer to accept 8-bit image data
      * @param quant Palette quantizer (holds palette)
      */
-    static unsafe void DitherRow32(uint* bits32, int w, int h, int RowNum, uint[] pal, uint maxPaletteSearchCount, byte[] bits8, WelroVia quant)
+    static unsafe void DitherRow32(uint* bits32, int w, int h, int RowNum, uint[] pal, uint maxPaletteSearchCount, byte[] bits8, OctreeQuantizer quant)
     {
         // CurrentLeft walks the row from its first pixel and CurrentRight marks its last. Each
         // branch matches that last pixel after its loop, because it has no right neighbour.
@@ -102,7 +102,7 @@ class CalroTro {
      * @param newbits 8-bit image buffer to accept dither output
      * @param quant Octree quantizer holding palette
      */
-    public static unsafe void DoDither32(uint[] oldPixels, int w, int h, uint[] palette, byte[] newbits, WelroVia quant)
+    public static unsafe void DoDither32(uint[] oldPixels, int w, int h, uint[] palette, byte[] newbits, OctreeQuantizer quant)
     {
         // Pins the managed array so the pointer overload can walk it while the garbage collector
         // cannot move it.
@@ -112,7 +112,7 @@ class CalroTro {
         }
     }
 
-    public static unsafe void DoDither32(uint* oldbits, int w, int h, uint[] palette, byte[] newbits, WelroVia quant)
+    public static unsafe void DoDither32(uint* oldbits, int w, int h, uint[] palette, byte[] newbits, OctreeQuantizer quant)
     {
         // Rows are dithered from the first one down to the last, so the error each row pushes
         // down reaches pixels not yet matched, and each call lets the fallback search cover the

@@ -387,7 +387,7 @@ namespace MovieToAniGIF
                 }
 
                 // SECTION: CONSTRUCT PALETTE
-                WelroVia enc = new WelroVia(256);
+                OctreeQuantizer quant = new OctreeQuantizer(256);
 
                 uint[] palette;
 
@@ -395,13 +395,13 @@ namespace MovieToAniGIF
                 // colours, built from the same buffer that is dithered next.
                 if (null == resizedImg)
                 {
-                    palette = enc.GeneratePalette(pixels, m_frameSize.Width * m_frameSize.Height);
+                    palette = quant.GeneratePalette(pixels, m_frameSize.Width * m_frameSize.Height);
                 }
                 else
                 {
                     fixed (uint* p2 = resizedImg)
                     {
-                        palette = enc.GeneratePalette(p2, resizedW * resizedH);
+                        palette = quant.GeneratePalette(p2, resizedW * resizedH);
                     }
                 }
 
@@ -415,11 +415,11 @@ namespace MovieToAniGIF
                 {
                     // Without resizing, resizedW and resizedH still equal the frame size, so the
                     // dimensions match pixels.
-                    CalroTro.DoDither32(pixels, resizedW, resizedH, palette, imgDithered, enc);
+                    CalroTro.DoDither32(pixels, resizedW, resizedH, palette, imgDithered, quant);
                 }
                 else
                 {
-                    CalroTro.DoDither32(resizedImg, resizedW, resizedH, palette, imgDithered, enc);
+                    CalroTro.DoDither32(resizedImg, resizedW, resizedH, palette, imgDithered, quant);
                 }
 
                 // Flip red and blue channels to make the GDI+ palettes happy

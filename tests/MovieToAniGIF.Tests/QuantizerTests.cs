@@ -6,7 +6,7 @@ namespace MovieToAniGIF.Tests
 {
     public class QuantizerTests
     {
-        private static unsafe uint[] Palette(WelroVia quant, uint[] pixels)
+        private static unsafe uint[] Palette(OctreeQuantizer quant, uint[] pixels)
         {
             fixed (uint* p = pixels)
             {
@@ -18,7 +18,7 @@ namespace MovieToAniGIF.Tests
         public void FewColoursComeBackExactly()
         {
             uint[] colours = { 0xFF112233, 0xFFC0FFEE, 0xFF000000 };
-            uint[] palette = Palette(new WelroVia(256), new uint[] { colours[0], colours[1], colours[2], colours[0] });
+            uint[] palette = Palette(new OctreeQuantizer(256), new uint[] { colours[0], colours[1], colours[2], colours[0] });
             Assert.Equal(colours.OrderBy(c => c), palette.OrderBy(c => c));
         }
 
@@ -26,13 +26,13 @@ namespace MovieToAniGIF.Tests
         public void MoreColoursThanTheLimitGiveAtMostTheLimit()
         {
             uint[] pixels = Enumerable.Range(0, 1000).Select(i => 0xFF000000 | (uint)(i * 16777)).ToArray();
-            Assert.InRange(Palette(new WelroVia(16), pixels).Length, 2, 16);
+            Assert.InRange(Palette(new OctreeQuantizer(16), pixels).Length, 2, 16);
         }
 
         [Fact]
         public void FewerThanTwoColoursAreRefused()
         {
-            Assert.Throws<ArgumentException>(() => new WelroVia(1));
+            Assert.Throws<ArgumentException>(() => new OctreeQuantizer(1));
         }
 
         [Fact]
@@ -40,7 +40,7 @@ namespace MovieToAniGIF.Tests
         {
             // Black, white and red lie under three root children, so a limit of two folds them
             // into the root; green and blue then arrive at the root as well.
-            uint[] palette = Palette(new WelroVia(2), new uint[] { 0xFF000000, 0xFFFFFFFF, 0xFFFF0000, 0xFF00FF00, 0xFF0000FF });
+            uint[] palette = Palette(new OctreeQuantizer(2), new uint[] { 0xFF000000, 0xFFFFFFFF, 0xFFFF0000, 0xFF00FF00, 0xFF0000FF });
             Assert.Equal(new uint[] { 0xFF666666 }, palette);
         }
 
@@ -48,7 +48,7 @@ namespace MovieToAniGIF.Tests
         public void ClosestPaletteMatchGivesTheIndexAndThePaletteMinusPixelErrors()
         {
             // 0x000000 and 0x010101 share a level-7 node, which is merged under a limit of two.
-            WelroVia quant = new WelroVia(2);
+            OctreeQuantizer quant = new OctreeQuantizer(2);
             uint[] palette = Palette(quant, new uint[] { 0xFF000000, 0xFF010101, 0xFFFFFFFF });
             int black = Array.IndexOf(palette, 0xFF000000u);
             int white = Array.IndexOf(palette, 0xFFFFFFFFu);
@@ -66,7 +66,7 @@ namespace MovieToAniGIF.Tests
         [Fact]
         public void DitherGivesPaletteIndicesAndSpreadsTheError()
         {
-            WelroVia quant = new WelroVia(256);
+            OctreeQuantizer quant = new OctreeQuantizer(256);
             uint[] palette = Palette(quant, new uint[] { 0xFF000000, 0xFFFFFFFF });
             uint[] grey = Enumerable.Repeat(0xFF808080u, 64).ToArray();
             byte[] output = new byte[64];

@@ -1,4 +1,4 @@
-/** WelroVia
+/** OctreeQuantizer
  * @brief Octree quantizer
  */
 
@@ -6,14 +6,14 @@ using System;
 using System.Collections.Generic;
 
 /**
- * @class WelroVia
+ * @class OctreeQuantizer
  * @brief Quantizes an image into a set of at most X colors
  * @var m_root Root of tree
  * @var m_trimmable Tree for identifying trimmable nodes - decreases trim time
  * @var m_leafCount Number of leaf nodes in tree (to trim at)
  * @var m_maxClrs Maximum number of colors (aim for this when trimming)
  */
-class WelroVia {
+class OctreeQuantizer {
     /**
      * @class Node
      * @brief Octree node
@@ -114,7 +114,7 @@ class WelroVia {
      * @param maxColors Maximum number of colors in output image
      * @exception Throws an ArgumentException if less than two colors are specified as maximum
      */
-    public WelroVia(uint maxColors)
+    public OctreeQuantizer(uint maxColors)
 	{
         if (maxColors < 2)
         {
@@ -137,7 +137,7 @@ class WelroVia {
         m_leafCount = 0;
 	}
 
-	~WelroVia()
+	~OctreeQuantizer()
 	{
         // A constructor that refused its colour count left no stacks to clear.
         for (int i = 0; null != m_trimmable && i < m_trimmable.Length; i++)
@@ -377,7 +377,7 @@ class WelroVia {
         // unfilled zero entries.
         if (index < output.Length)
         {
-            throw new Exception("WelroVia: Not all palette entries were filled");
+            throw new Exception("OctreeQuantizer: Not all palette entries were filled");
         }
 
         return output;
