@@ -415,11 +415,11 @@ namespace MovieToAniGIF
                 {
                     // Without resizing, resizedW and resizedH still equal the frame size, so the
                     // dimensions match pixels.
-                    CalroTro.DoDither32(pixels, resizedW, resizedH, palette, imgDithered, quant);
+                    Ditherer.DoDither32(pixels, resizedW, resizedH, palette, imgDithered, quant);
                 }
                 else
                 {
-                    CalroTro.DoDither32(resizedImg, resizedW, resizedH, palette, imgDithered, quant);
+                    Ditherer.DoDither32(resizedImg, resizedW, resizedH, palette, imgDithered, quant);
                 }
 
                 // Flip red and blue channels to make the GDI+ palettes happy

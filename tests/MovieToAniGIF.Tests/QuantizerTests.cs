@@ -71,7 +71,7 @@ namespace MovieToAniGIF.Tests
             uint[] grey = Enumerable.Repeat(0xFF808080u, 64).ToArray();
             byte[] output = new byte[64];
 
-            CalroTro.DoDither32(grey, 8, 8, palette, output, quant);
+            Ditherer.DoDither32(grey, 8, 8, palette, output, quant);
 
             Assert.All(output, index => Assert.InRange(index, 0, palette.Length - 1));
             Assert.Contains((byte)0, output);
@@ -81,7 +81,7 @@ namespace MovieToAniGIF.Tests
             // which comes out black, black instead of repeating the top row's black, white.
             uint[] grey100 = Enumerable.Repeat(0xFF646464u, 4).ToArray();
             output = new byte[4];
-            CalroTro.DoDither32(grey100, 2, 2, palette, output, quant);
+            Ditherer.DoDither32(grey100, 2, 2, palette, output, quant);
             byte black = (byte)Array.IndexOf(palette, 0xFF000000u), white = (byte)Array.IndexOf(palette, 0xFFFFFFFFu);
             Assert.Equal(new[] { black, white, black, black }, output);
         }

@@ -1,5 +1,5 @@
-/** CalroTro
- * @brief Image dithering using modification of Floyd-Stenberg method
+/** Ditherer
+ * @brief Image dithering using modification of Floyd-Steinberg method
  */
 
 using System;
@@ -9,7 +9,7 @@ using System;
 /// OctreeQuantizer. The byte-wise difference between the chosen entry and the pixel is pushed
 /// onto neighbours that are not yet matched, so the source buffer is changed in place.
 /// </summary>
-class CalroTro {
+class Ditherer {
     /**
      * @brief Dither a row of a 32-bit (8-bit per channel) image using a specified palette
      * @param bits32 Pointer to 32-bit image buffer
