@@ -57,7 +57,7 @@ namespace MovieToAniGIF
         // Rendering size of movie
         private Size m_frameSize;
 
-        private DraneVan m_gif = null; // Filled by ExportGIF routine
+        private GifWriter m_gif = null; // Filled by ExportGIF routine
         /// <summary>
         /// Only two tests are made: any value other than 1.0 halves the frame once, and exactly
         /// 0.25 halves it again, so 0.3 halves only once.
@@ -147,7 +147,7 @@ namespace MovieToAniGIF
         private void ExportGIF(string fileName, long startTime, long endTime, Delegates.Notify onOpenFailure, Delegates.Notify onCompletion)
         {
             // Prep the GIF file
-            m_gif = new DraneVan();
+            m_gif = new GifWriter();
 
             int w = m_rdr.Width;
             int h = m_rdr.Height;
@@ -433,7 +433,7 @@ namespace MovieToAniGIF
 
                 // SECTION: WRITE TO FILE
                 // Prepare the write options (100ms per frame, regardless of input rate)
-                DraneVan.GraphicControlExtension opts = new DraneVan.GraphicControlExtension();
+                GifWriter.GraphicControlExtension opts = new GifWriter.GraphicControlExtension();
                 // Every frame gets the same delay, whatever the spacing of the source frames.
                 opts.SetDelayInMilliseconds(100);
 

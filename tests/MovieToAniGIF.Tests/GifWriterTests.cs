@@ -6,7 +6,7 @@ using Xunit;
 
 namespace MovieToAniGIF.Tests
 {
-    public class DraneVanTests : IDisposable
+    public class GifWriterTests : IDisposable
     {
         private readonly string m_file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".gif");
 
@@ -17,7 +17,7 @@ namespace MovieToAniGIF.Tests
 
         private void WriteOneImage(byte[] pixels, int w, int h, uint[] palette)
         {
-            DraneVan gif = new DraneVan();
+            GifWriter gif = new GifWriter();
             Assert.True(gif.OpenForWriting(m_file, w, h, null, false, true, true));
             gif.WriteImage(pixels, w, h, palette, 0, 0, false, null);
             gif.Close();
@@ -61,7 +61,7 @@ namespace MovieToAniGIF.Tests
         public void OpenForWritingReportsAFileThatCannotBeCreated()
         {
             string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString(), "x.gif");
-            Assert.False(new DraneVan().OpenForWriting(file, 2, 2, null, false, true, true));
+            Assert.False(new GifWriter().OpenForWriting(file, 2, 2, null, false, true, true));
         }
     }
 }

@@ -1,4 +1,4 @@
-/** DraneVan
+/** GifWriter
  * @brief GIF89a writer: header, comment, graphic control and image blocks with LZW-compressed pixels
  */
 
@@ -13,7 +13,7 @@ using System.Text;
 /// append blocks; Close writes the trailer. Palette entries hold red in byte 0, green in byte 1
 /// and blue in byte 2, and an image is one palette index per pixel, row by row from the top.
 /// </summary>
-class DraneVan {
+class GifWriter {
     /// <summary>
     /// Graphic control extension written before an image. Only the delay is kept; the frame has
     /// no transparent colour and its disposal method is 0 (unspecified).
