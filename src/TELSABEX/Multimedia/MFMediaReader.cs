@@ -59,8 +59,8 @@ namespace TELSABEX.Multimedia
             bool canSeek = false;
 
             PropVariant value=new PropVariant();
-            Guid attrib = new Guid("6d23f5c8-c5d7-4a9b-9971-5d11f8bca880");
-            hr = m_src.GetPresentationAttribute(MF_SOURCE_READER_MEDIASOURCE, ref attrib, out value);
+            Guid MF_SOURCE_READER_MEDIASOURCE_CHARACTERISTICS = new Guid("6d23f5c8-c5d7-4a9b-9971-5d11f8bca880");
+            hr = m_src.GetPresentationAttribute(MF_SOURCE_READER_MEDIASOURCE, ref MF_SOURCE_READER_MEDIASOURCE_CHARACTERISTICS, out value);
             if(hr>=0)
             {
                 mfMediaSourceCharacteristics = value.uintVal;
@@ -104,8 +104,8 @@ namespace TELSABEX.Multimedia
 
             // The copy uses the smaller of the active rectangle and the opened rectangle, so it
             // never writes past the Width * Height output buffer.
-            int w = (int)Math.Min(m_activeRect.Width, m_rect.Width);
-            int height = (int)Math.Min(m_activeRect.Height, m_rect.Height);
+            int w = Math.Min(m_activeRect.Width, m_rect.Width);
+            int height = Math.Min(m_activeRect.Height, m_rect.Height);
 
             // number of source pixels touched by the copy below
             long requiredPixels = (w > 0 && height > 0) ? (long)m_activeRect.Width * (height - 1) + w : 0;
@@ -114,14 +114,14 @@ namespace TELSABEX.Multimedia
             hr = mediaBuffer.Lock(out ppbBuffer,out cbMaxLength,out cbCurrentLength);
             // The copy runs only when the locked data covers every source pixel it reads.
             // Otherwise the output keeps its old contents and the method still returns true.
-            if (hr >= 0 && requiredPixels * sizeof(uint) <= (long)cbCurrentLength)
+            if (hr >= 0 && requiredPixels * sizeof(uint) <= cbCurrentLength)
             {
                 for (int y = 0; y < height; y++)
                 {
                     // Destination rows step by the opened width and source rows step by the active
                     // width, which may differ after a media type change.
-                    uint* dstStart = buffer + (int)m_rect.Width * y;
-                    uint* srcStart = ((uint*)ppbBuffer.ToPointer()) + (int)m_activeRect.Width * y;
+                    uint* dstStart = buffer + m_rect.Width * y;
+                    uint* srcStart = ((uint*)ppbBuffer.ToPointer()) + m_activeRect.Width * y;
                     // Forces alpha to opaque, because the RGB32 data is not relied on to fill the
                     // top byte.
                     const uint opaqueAlphaMask = 0xff000000;
@@ -169,8 +169,8 @@ namespace TELSABEX.Multimedia
                     return -1L;
                 }
 
-                Guid iid = new Guid("6c990d33-bb8e-477a-8598-0d5d96fcd88a");
-                hr = m_src.GetPresentationAttribute(MF_SOURCE_READER_MEDIASOURCE, ref iid, out value);
+                Guid MF_PD_DURATION = new Guid("6c990d33-bb8e-477a-8598-0d5d96fcd88a");
+                hr = m_src.GetPresentationAttribute(MF_SOURCE_READER_MEDIASOURCE, ref MF_PD_DURATION, out value);
                 if (hr >= 0)
                 {
                     // 10,000 per millisecond
@@ -215,8 +215,8 @@ namespace TELSABEX.Multimedia
 
             // the frame size is packed into 8 bytes: width in the upper 32 bits, height in the lower 32 bits
             ulong packedSize;
-            Guid mt = new Guid("1652c33d-d6b2-4012-b834-72030849a37d");
-            hr = mediaType.GetUINT64(ref mt, out packedSize);
+            Guid MF_MT_FRAME_SIZE = new Guid("1652c33d-d6b2-4012-b834-72030849a37d");
+            hr = mediaType.GetUINT64(ref MF_MT_FRAME_SIZE, out packedSize);
             if (hr < 0)
             {
                 Marshal.ReleaseComObject(mediaType);
@@ -227,8 +227,8 @@ namespace TELSABEX.Multimedia
             System.Drawing.Rectangle ret = new System.Drawing.Rectangle(0, 0, (int)((packedSize >> 32) & 0xffffffffu), (int)(packedSize & 0xffffffffu));
 
             // get the surface stride
-            Guid mt2 = new Guid("644b4e48-1e02-4516-b0eb-c01ca9d49ac6");
-            if (mediaType.GetUINT32(ref mt2, out stride) < 0)
+            Guid MF_MT_DEFAULT_STRIDE = new Guid("644b4e48-1e02-4516-b0eb-c01ca9d49ac6");
+            if (mediaType.GetUINT32(ref MF_MT_DEFAULT_STRIDE, out stride) < 0)
             {
                 // Falls back to a positive stride, so a missing stride means the frames are not
                 // treated as upside down.
@@ -280,10 +280,10 @@ namespace TELSABEX.Multimedia
             }
 
             // enable video processing in the reader
-            Guid attrib = new Guid("fb394f3d-ccf1-42ee-bbb3-f9b845d5681d");
+            Guid MF_SOURCE_READER_ENABLE_VIDEO_PROCESSING = new Guid("fb394f3d-ccf1-42ee-bbb3-f9b845d5681d");
             // Turns on video processing, so the reader can convert decoded frames to the RGB32
             // type requested below.
-            if (attributes.SetUINT32(ref attrib, 1) < 0)
+            if (attributes.SetUINT32(ref MF_SOURCE_READER_ENABLE_VIDEO_PROCESSING, 1) < 0)
             {
                 return false;
             }
@@ -303,16 +303,15 @@ namespace TELSABEX.Multimedia
                 return false;
             }
 
-            Guid a1 = new Guid("48eba18e-f8c9-4687-bf11-0a74c9f96a8f");
-            Guid a2 = new Guid("73646976-0000-0010-8000-00aa00389b71");
-            if (listenerType.SetGUID(ref a1, ref a2) < 0)
+            Guid MF_MT_MAJOR_TYPE = new Guid("48eba18e-f8c9-4687-bf11-0a74c9f96a8f");
+            Guid MFMediaType_Video = new Guid("73646976-0000-0010-8000-00aa00389b71");
+            if (listenerType.SetGUID(ref MF_MT_MAJOR_TYPE, ref MFMediaType_Video) < 0)
             {
                 Marshal.ReleaseComObject(listenerType);
                 return false;
             }
 
-            Guid b1 = MF_MT_SUBTYPE;
-            if (listenerType.SetGUID(ref b1, ref MFVideoFormat_RGB32) < 0)
+            if (listenerType.SetGUID(ref MF_MT_SUBTYPE, ref MFVideoFormat_RGB32) < 0)
             {
                 Marshal.ReleaseComObject(listenerType);
                 return false;
@@ -398,10 +397,8 @@ namespace TELSABEX.Multimedia
                 long timeStamp = 0;
                 IMFSample sample = null;
 
-                uint controlFlags = 0xfffffffc;
-
                 // request sample data
-                hr = m_src.ReadSample(controlFlags, 0, out streamIndex, out flags, out timeStamp, out sample);
+                hr = m_src.ReadSample(MF_SOURCE_READER_FIRST_VIDEO_STREAM, 0, out streamIndex, out flags, out timeStamp, out sample);
                 if (hr < 0)
                 {
                     return;
