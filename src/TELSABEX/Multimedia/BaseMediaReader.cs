@@ -75,18 +75,17 @@ namespace TELSABEX.Multimedia
             // before calling, which means Open must have succeeded. With a size of zero the final
             // copy does nothing.
             int count = this.Width * this.Height;
-            uint[] dummyArray = new uint[count];
-            if (null == dummyArray)
+            uint[] scratchArray = new uint[count];
+            if (null == scratchArray)
             {
                 return false;
             }
-            m_getFrameLastDif = long.MaxValue;
 
-            fixed (uint* pDummyIndexed = dummyArray)
+            fixed (uint* pScratch = scratchArray)
             {
                 // The reader writes each frame into output, and the callback copies the closest one
                 // so far into the scratch buffer passed as userData.
-                this.ReadFramesSequential(timeMS, output, this.GetFrameCallback, new IntPtr((void*)pDummyIndexed));
+                this.ReadFramesSequential(timeMS, output, this.GetFrameCallback, new IntPtr(pScratch));
                 // No frame reached the callback, past the end of the media for one, so there is
                 // nothing to copy.
                 if (long.MaxValue == m_getFrameLastDif)
@@ -95,12 +94,12 @@ namespace TELSABEX.Multimedia
                 }
 
                 // Copies the closest frame from the scratch buffer into output.
-                uint* indexed = pDummyIndexed;
+                uint* scratch = pScratch;
                 while (count > 0)
                 {
-                    *output = *indexed;
+                    *output = *scratch;
                     output++;
-                    indexed++;
+                    scratch++;
                     count--;
                 }
                 return true;
@@ -125,13 +124,12 @@ namespace TELSABEX.Multimedia
             // caller wants this frame
             m_getFrameLastDif = dif;
             int count = this.Width * this.Height;
-            uint* indexed = (uint*)(((IntPtr)userData).ToPointer());
-            uint* dummyIndexed = (uint*)pixels;
+            uint* scratch = (uint*)(((IntPtr)userData).ToPointer());
             while (count > 0)
             {
-                *indexed = *dummyIndexed;
-                indexed++;
-                dummyIndexed++;
+                *scratch = *pixels;
+                scratch++;
+                pixels++;
                 count--;
             }
 
