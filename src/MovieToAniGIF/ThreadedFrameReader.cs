@@ -43,7 +43,7 @@ namespace MovieToAniGIF
         // Delegates to player form
         private Delegates.Notify m_onOpenFailure = null;
 
-        private MediaOpenSuccess m_onOpenSucess = null;
+        private MediaOpenSuccess m_onOpenSuccess = null;
 
         // ThreadedFrameReader is a single consumer - track it via Construction thread ID
         private int m_constructionThread;
@@ -80,7 +80,7 @@ namespace MovieToAniGIF
         public ThreadedFrameReader(string fileName, MediaOpenSuccess onOpenSuccess, Delegates.Notify onOpenFailure)
         {
             m_constructionThread = Thread.CurrentThread.ManagedThreadId;
-            m_onOpenSucess = onOpenSuccess;
+            m_onOpenSuccess = onOpenSuccess;
             m_onOpenFailure = onOpenFailure;
 
             ParameterizedThreadStart start = new ParameterizedThreadStart(this.ThreadFunction);
@@ -309,7 +309,7 @@ namespace MovieToAniGIF
         /**
          * @brief Issue a command to the worker thread (commands include -1=Stop, 1=FrameGrab and 2=ExportGIF)
          */
-        private void IssueCommand(int p)
+        private void IssueCommand(int command)
         {
             // A command issued while the worker opens the movie or runs another waits for it,
             // because the worker resets m_command when done and only a sleeping worker is woken.
@@ -322,7 +322,7 @@ namespace MovieToAniGIF
             }
 
             // The command is stored before waking, so the worker sees it when Sleep returns.
-            m_command = p;
+            m_command = command;
             ObjectThreadSleep.WakeUp(m_token);
         }
 
@@ -500,7 +500,7 @@ namespace MovieToAniGIF
             }
 
             // Notify the UI thread that it can update itself (load time strings, etc)
-            m_onOpenSucess(m_rdr.Width, m_rdr.Height, m_rdr.DurationMS);
+            m_onOpenSuccess(m_rdr.Width, m_rdr.Height, m_rdr.DurationMS);
 
             while (true)
             {
